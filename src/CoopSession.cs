@@ -13,6 +13,16 @@ using UnityEngine.InputSystem;
 
 namespace RalveVan.Coop
 {
+    /// <summary>Whether this player runs no session, hosts one, or is a client of one.</summary>
+    public enum SessionMode { Off, Host, Client }
+
+    /// <summary>Kinds of session message; each kind's name is what travels on the wire.</summary>
+    public enum MessageKind
+    {
+        Hello, Roster, Loadout, ShipState, Phase, Contract, SaveBegin, SaveChunk, FxShot,
+        EnemySnapshot, EnemyDamage, PlayerDead, TileDestroyed, EnemyKilled, LootSpawn,
+    }
+
     /// <summary>
     /// Thin autoload orchestrator:
     ///   • Host: F8 → Steam lobby (F9 = join / invite dialog, F10 = disconnect)

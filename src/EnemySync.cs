@@ -255,7 +255,7 @@ namespace RalveVan.Coop
         internal static void OnLocalKill(EnemyManager mgr, int idx)
         {
             if (_applyingKill) return;                // we ARE the client applying a host kill
-            if (CoopSession.Mode == SessionMode.Solo || CoopSession.Transport == null) return;
+            if (CoopSession.Mode == SessionMode.Off || CoopSession.Transport == null) return;
             if (CoopSession.Sortie == null || mgr == null) return;
             EnsureRefs();
             if (!_refsOk) return;

@@ -9,7 +9,7 @@ internal static class LootSync {
     /// from echoing back.
     /// </summary>
     internal static void OnLocalSpawn(Vector3 pos, int value, string mat) {
-        if (_applyingRemote || CoopSession.Mode == CoopMode.Off) return;
+        if (_applyingRemote || CoopSession.Mode == SessionMode.Off) return;
         if (CoopSession.Transport == null || CoopSession.Sortie == null) return;
         // The value is sent as at least 1, so a zero or negative crystal arrives as 1.
         NetMessage msg = new NetMessage {

@@ -72,7 +72,7 @@ namespace RalveVan.Coop
         {
             if (IsOpen) return;
             // The lobby only opens here when a session already exists, whether hosted or joined.
-            if (CoopSession.Mode == SessionMode.None) return;
+            if (CoopSession.Mode == SessionMode.Off) return;
             var menu = MainMenuBuildUiPatch.LastMenuRoot;
             if (menu == null || menu.panel == null) return;
             Open(menu);
@@ -104,7 +104,7 @@ namespace RalveVan.Coop
             _modal.style.right = 0; _modal.style.bottom = 0;
             _modal.style.alignItems = Align.Center;
             _modal.style.justifyContent = Justify.Center;
-            _modal.style.backgroundColor = new Color32(3, 3, 6, 180);
+            _modal.style.backgroundColor = (Color)new Color32(3, 3, 6, 180);
             ConsoleBlur.Behind(_modal);
             _modal.AddToClassList("pad-modal");
 
@@ -142,7 +142,7 @@ namespace RalveVan.Coop
             }
 
             // Opening the lobby without a session starts hosting one.
-            if (CoopSession.Mode == SessionMode.None && SteamReady()) CoopSession.HostSteam();
+            if (CoopSession.Mode == SessionMode.Off && SteamReady()) CoopSession.HostSteam();
 
             ShowStop(_stop, false);
 
@@ -170,7 +170,7 @@ namespace RalveVan.Coop
                 _status.text = s;
                 _status.style.color = c;
             }
-            if (_inviteOthersRow != null) SetRowEnabled(_inviteOthersRow, steam && CoopSession.Mode != SessionMode.None);
+            if (_inviteOthersRow != null) SetRowEnabled(_inviteOthersRow, steam && CoopSession.Mode != SessionMode.Off);
             RebuildFriends(steam);
         }
 
@@ -802,7 +802,7 @@ namespace RalveVan.Coop
             if (_chipLabels[StopSession] != null)
             {
                 // Without a session this still reads 1/4, for the local player.
-                var crew = CoopSession.Mode == SessionMode.None ? 1 : Mathf.Max(1, CoopSession.Players.Count);
+                var crew = CoopSession.Mode == SessionMode.Off ? 1 : Mathf.Max(1, CoopSession.Players.Count);
                 _chipLabels[StopSession].text = $"SESSION  {crew}/4";
             }
             // The count is only added once contract cards exist. Until then the chip keeps its
@@ -848,7 +848,7 @@ namespace RalveVan.Coop
                 _status.text = s;
                 _status.style.color = c;
             }
-            if (_inviteOthersRow != null) SetRowEnabled(_inviteOthersRow, steam && CoopSession.Mode != SessionMode.None);
+            if (_inviteOthersRow != null) SetRowEnabled(_inviteOthersRow, steam && CoopSession.Mode != SessionMode.Off);
             // The host ends the session for everyone, so the host's button is worded as an end
             // rather than a leave.
             if (_leaveLabel != null) _leaveLabel.text = CoopSession.IsHost ? "END SESSION" : "LEAVE SESSION";
@@ -870,12 +870,12 @@ namespace RalveVan.Coop
 
         static void StatusText(bool steam, out string text, out Color color)
         {
-            var players = CoopSession.Mode == SessionMode.None ? 1 : Mathf.Max(1, CoopSession.Players.Count);
+            var players = CoopSession.Mode == SessionMode.Off ? 1 : Mathf.Max(1, CoopSession.Players.Count);
             // The checks run in priority order: no Steam, then mismatch, then no session, then
             // host or client.
             if (!steam) { text = "STEAM UNAVAILABLE — LAUNCH THE GAME THROUGH STEAM TO GO ONLINE."; color = MenuStyles.Crimson; return; }
             if (CoopSession.HasVersionMismatch) { text = MismatchText(); color = MenuStyles.Crimson; return; }
-            if (CoopSession.Mode == SessionMode.None) { text = "STARTING LOBBY…"; color = MenuStyles.Dim; return; }
+            if (CoopSession.Mode == SessionMode.Off) { text = "STARTING LOBBY…"; color = MenuStyles.Dim; return; }
             if (CoopSession.IsHost) { text = $"HOSTING · {players}/4 · INVITE FRIENDS TO JOIN"; color = MetaUi.TealLt; return; }
             text = $"IN LOBBY · {players}/4 · HOST CONTROLS THE CONTRACT"; color = MenuStyles.Dim;
         }
@@ -896,7 +896,7 @@ namespace RalveVan.Coop
             if (_crewHost == null) return;
             _crewHost.Clear();
             var roster = CoopSession.Players;
-            var solo = CoopSession.Mode == SessionMode.None;
+            var solo = CoopSession.Mode == SessionMode.Off;
             // Without a session, all four seats show as open, even if the roster still holds
             // entries.
             var filled = solo ? 0 : roster.Count;
@@ -1258,7 +1258,7 @@ namespace RalveVan.Coop
 
         static List<(CSteamID Id, string Name, string State, int Rank)> OnlineFriends()
         {
-            var list = new List<(CSteamID, string, string, int)>();
+            var list = new List<(CSteamID Id, string Name, string State, int Rank)>();
             // Only immediate friends are listed.
             var count = SteamFriends.GetFriendCount(EFriendFlags.k_EFriendFlagImmediate);
             for (var i = 0; i < count; i++)

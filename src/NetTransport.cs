@@ -23,6 +23,9 @@ namespace RalveVan.Coop
         public static bool operator !=(PeerId a, PeerId b) => !a.Equals(b);
     }
 
+    /// <summary>How a transport should deliver one payload.</summary>
+    public enum Delivery { Unreliable, Reliable, ReliableOrdered }
+
     // The transport abstraction. Implementations: SteamTransport (P2P lobby).
     public abstract class NetTransport : IDisposable
     {

@@ -85,7 +85,7 @@ namespace RalveVan.Coop
 
             CoopSession.Configure(Cfg);
 
-            // The Harmony id is the plugin GUID, so UnpatchSelf in OnDestroy removes only patches
+            // The Harmony id is the plugin GUID, so UnpatchAll(Id) in OnDestroy removes only patches
             // made under this id.
             _harmony = new HarmonyLib.Harmony(PluginGuid);
             var patched = 0;
@@ -95,7 +95,7 @@ namespace RalveVan.Coop
                 if (t.GetCustomAttributes(typeof(HarmonyLib.HarmonyPatch), true).Length == 0) continue;
                 // Each patch class gets its own try so one failing hook is logged and the rest are
                 // still applied; the counts are classes, not methods.
-                try { _harmony.PatchAll(t); patched++; }
+                try { _harmony.CreateClassProcessor(t).Patch(); patched++; }
                 catch (Exception e) { failed++; Log.LogError("Harmony patch " + t.Name + " failed (other hooks continue):\n" + e); }
             }
             Log.LogInfo("Harmony patches applied (" + patched + " classes" + (failed > 0 ? ", " + failed + " FAILED)" : ")"));
@@ -127,7 +127,7 @@ namespace RalveVan.Coop
         {
             // Separate try blocks keep unpatching running even when session shutdown throws.
             try { CoopSession.Shutdown(); } catch { /* ignore */ }
-            try { _harmony?.UnpatchSelf(); } catch { /* ignore */ }
+            try { _harmony?.UnpatchAll(_harmony.Id); } catch { /* ignore */ }
         }
     }
 }

@@ -118,7 +118,7 @@ namespace RalveVan.Coop
         private static void OnLocalDestroyed(TileField field, UnityEngine.Vector3 world)
         {
             if (_applyingRemote) return;
-            if (CoopSession.Mode == CoopMode.None) return;
+            if (CoopSession.Mode == SessionMode.Off) return;
             try
             {
                 var ax = HexLayout.WorldToAxial(world, field.HexSize);

@@ -148,7 +148,7 @@ namespace RalveVan.Coop
 
         private static bool Send(NetMessage msg, bool cosmetic)
         {
-            if (CoopSession.Mode == CoopMode.Off || CoopSession.Transport == null)
+            if (CoopSession.Mode == SessionMode.Off || CoopSession.Transport == null)
             {
                 return false;
             }
@@ -168,7 +168,7 @@ namespace RalveVan.Coop
         /// </summary>
         public static void BroadcastBeam(WeaponSystem ws, int i, Vector3 to, int slot, bool showImpact)
         {
-            if (CoopSession.Mode == CoopMode.Off || CoopSession.Transport == null)
+            if (CoopSession.Mode == SessionMode.Off || CoopSession.Transport == null)
             {
                 return;
             }
@@ -236,7 +236,7 @@ namespace RalveVan.Coop
         public static void BroadcastBeamRaw(int key, Vector3 from, Vector3 to, Color color, string prefab,
             float width, bool boom = false, string weapon = null, string mods = null)
         {
-            if (CoopSession.Mode == CoopMode.Off || CoopSession.Transport == null)
+            if (CoopSession.Mode == SessionMode.Off || CoopSession.Transport == null)
             {
                 return;
             }
@@ -283,7 +283,7 @@ namespace RalveVan.Coop
             {
                 return;
             }
-            if (CoopSession.Mode == CoopMode.Off || CoopSession.Transport == null ||
+            if (CoopSession.Mode == SessionMode.Off || CoopSession.Transport == null ||
                 CoopSession.Sortie == null)
             {
                 return;
@@ -341,7 +341,7 @@ namespace RalveVan.Coop
         /// <summary>SweeperSystem - dynamo beam stream.</summary>
         public static void BroadcastDynamoStream(SweeperSystem sweeper, int i, Vector3 from, Vector3 to)
         {
-            if (CoopSession.Mode == CoopMode.Off || CoopSession.Transport == null)
+            if (CoopSession.Mode == SessionMode.Off || CoopSession.Transport == null)
             {
                 return;
             }
@@ -364,7 +364,7 @@ namespace RalveVan.Coop
             Color color, string visualFx = null, float visualScale = 1f,
             string weapon = null, string mods = null, string impactFx = null, float impactScale = 1f)
         {
-            if (CoopSession.Mode == CoopMode.Off || CoopSession.Transport == null)
+            if (CoopSession.Mode == SessionMode.Off || CoopSession.Transport == null)
             {
                 return;
             }
@@ -421,7 +421,7 @@ namespace RalveVan.Coop
         public static void BroadcastEnemyShot(Vector3 from, Vector3 dir, float speed,
             float maxDist, int dmg, float scale, float hitDist)
         {
-            if (CoopSession.Mode == CoopMode.Off || CoopSession.Transport == null || CoopSession.Sortie == null)
+            if (CoopSession.Mode == SessionMode.Off || CoopSession.Transport == null || CoopSession.Sortie == null)
             {
                 return;
             }
@@ -446,7 +446,7 @@ namespace RalveVan.Coop
         /// <summary>Resonator shockwave — forwards a few scalars (full circle or cone).</summary>
         public static void BroadcastWave(ResonatorWave wave)
         {
-            if (CoopSession.Mode == CoopMode.Off || CoopSession.Transport == null)
+            if (CoopSession.Mode == SessionMode.Off || CoopSession.Transport == null)
             {
                 return;
             }
@@ -546,7 +546,7 @@ namespace RalveVan.Coop
         public static void BroadcastVfx(string fxName, Vector3 at, float scale,
             float life = 2.6f, string weapon = null, string mods = null)
         {
-            if (CoopSession.Mode == CoopMode.Off || CoopSession.Transport == null)
+            if (CoopSession.Mode == SessionMode.Off || CoopSession.Transport == null)
             {
                 return;
             }

@@ -151,7 +151,7 @@ namespace RalveVan.Coop
         {
             // Outside the try and before tracking, so in Solo or without a sortie, waves are
             // neither sent nor remembered.
-            if (CoopSession.Mode == SessionMode.Solo || CoopSession.Sortie == null) return;
+            if (CoopSession.Mode == SessionMode.Off || CoopSession.Sortie == null) return;
             try
             {
                 if (__instance == null || _seen.Contains(__instance)) return;
@@ -173,7 +173,7 @@ namespace RalveVan.Coop
         private static void Postfix(Vector3 a, Vector3 b)
         {
             // Any non-Solo mode queues the arc rather than broadcasting it here.
-            if (CoopSession.Mode == SessionMode.Solo) return;
+            if (CoopSession.Mode == SessionMode.Off) return;
             try { WeaponFxSync.QueueArc(a, b); }
             catch { /* observer */ }
         }
