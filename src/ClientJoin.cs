@@ -197,6 +197,8 @@ namespace RalveVan.Coop
             }
         }
 
+        public static void StartLaunch() => CoopPlugin.Instance.StartCoroutine(LaunchRoutine());
+
         // Host pressed LAUNCH - start the robots' exit too. GameRoot.TryLaunch is
         // the real gate, and it is only mirrored while the GameRoot is in the
         // Planet, Build or Process state.

@@ -625,6 +625,7 @@ namespace RalveVan.Coop
                         {
                             ClientJoin.HandleCleared();
                         }
+                        else if (msg.phase == "launch") ClientJoin.StartLaunch();
                     }
                     break;
                 case nameof(MessageKind.Contract):

@@ -24,7 +24,7 @@ internal static class GameRootTryLaunchPatch {
             if (state == null || state.ToString() != "TakingOff") return; // launch rejected
             NetMessage msg = new NetMessage { kind = MessageKind.Phase.ToString(), phase = "launch", count = CoopSession.SpawnPlayerCount };
             CoopSession.Transport.Broadcast(Protocol.Encode(msg), Delivery.Reliable);
-            CoopPlugin.Log.LogInfo("[coop] host launched — peers notified (auto-launch arrives in phase 3)");
+            CoopPlugin.Log.LogInfo("[coop] host launched — peers notified");
         } catch (System.Exception e) { CoopPlugin.Log.LogError("[patch] TryLaunch postfix failed: " + e); }
     }
 }
