@@ -626,6 +626,7 @@ namespace RalveVan.Coop
                             ClientJoin.HandleCleared();
                         }
                         else if (msg.phase == "launch") ClientJoin.StartLaunch();
+                        else if (msg.phase == "return") ClientJoin.ReturnHome();
                     }
                     break;
                 case nameof(MessageKind.Contract):

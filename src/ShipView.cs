@@ -14,6 +14,7 @@ internal static class ReturnHomeDiagnosticsPatch {
             CoopPlugin.Log.LogInfo(
                 $"[return] BeginReturnHome mode={CoopSession.Mode} dead={CoopSession.IsLocalDead} " +
                 $"speed={speed:0.##} accel={accel:0.##} pos=({pos.x:0.0},{pos.z:0.0})");
+            if (CoopSession.IsHost) CoopSession.NotifyHostReturn();
         } catch { /* diagnostics never affect flight */ }
     }
 }
