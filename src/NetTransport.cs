@@ -517,8 +517,8 @@ namespace RalveVan.Coop
             // Empty and oversized payloads are dropped without a log. The 64 KiB limit matches the
             // receive buffer.
             if (data == null || data.Length == 0 || data.Length > MaxPacket) return;
-            // Every Delivery value other than ReliableOrdered is sent unreliable.
-            var good = delivery == Delivery.ReliableOrdered
+            // Every Delivery value other than Unreliable is sent reliably.
+            var good = delivery != Delivery.Unreliable
                 ? EP2PSend.k_EP2PSendReliable
                 : EP2PSend.k_EP2PSendUnreliable;   // pose stream: freshness > completeness
             // A failed send is logged only with verbose logging on, and nothing is retried.
