@@ -272,10 +272,10 @@ public sealed class TcpTransport : NetTransport
     /// </summary>
     readonly HashSet<ulong> _announced = new HashSet<ulong>(); // peers PeerJoined fired for
     /// <summary>
-    /// Interlocked.Increment pre-increments, so the first guest on the host is 2, then 3, 4 and so
+    /// Interlocked.Increment pre-increments, so the first guest on the host is 1, then 2, 3 and so
     /// on. The host's own id is 0, and a client's own id is 1.
     /// </summary>
-    int _nextIdInt = 1;
+    int _nextIdInt = 0;
 
     TcpListener _listener;
     TcpClient _client;
