@@ -610,8 +610,8 @@ namespace RalveVan.Coop
                     CoopPlugin.Log.LogInfo($"[coop] loadout from {from}: {msg.loadout?.Count ?? 0} parts");
                     break;
                 case nameof(MessageKind.ShipState):
-                    HandleShipState(from, msg);
-                    if (IsHost) Relay(from, data);
+                    HandleShipState(Origin(from, msg), msg);
+                    if (IsHost) Relay(from, Stamped(from, msg));
                     break;
                 case nameof(MessageKind.Phase):
                     CoopPlugin.Log.LogInfo($"[coop] phase from host: {msg.phase} (players={msg.count})");
@@ -654,14 +654,15 @@ namespace RalveVan.Coop
                     if (IsHost) EnemySync.ApplyDamage(msg.dq, msg.dr, msg.dmg);
                     break;
                 case nameof(MessageKind.PlayerDead):
-                    // The sender's ship is no longer broadcasting state — every
+                    // The dead peer's ship is no longer broadcasting state — every
                     // peer stops drawing it.
-                    RemoveView(from.Value);
-                    _pending.Remove(from.Value);
-                    CoopPlugin.Log.LogInfo($"[coop] peer died: {from}");
+                    var dead = Origin(from, msg);
+                    RemoveView(dead.Value);
+                    _pending.Remove(dead.Value);
+                    CoopPlugin.Log.LogInfo($"[coop] peer died: {dead}");
                     // Host must relay this to every OTHER peer — otherwise a
                     // surviving client never removes the dead ship.
-                    if (IsHost) Relay(from, data, Delivery.Reliable);
+                    if (IsHost) Relay(from, Stamped(from, msg), Delivery.Reliable);
                     break;
                 case nameof(MessageKind.TileDestroyed):
                     // Apply to our own local copy of the field so the
@@ -750,6 +751,16 @@ namespace RalveVan.Coop
             {
                 _pending[from.Value] = (pos, msg.yaw, name);
             }
+        }
+
+        /// <summary>The peer a message speaks for: the one the host stamped on a relay, else its sender.</summary>
+        static PeerId Origin(PeerId from, NetMessage msg) => msg.origin != 0 ? new PeerId(msg.origin) : from;
+
+        /// <summary>Host: the message stamped with its sender, so a relay is not taken for the host's own.</summary>
+        static byte[] Stamped(PeerId from, NetMessage msg)
+        {
+            msg.origin = from.Value;
+            return Protocol.Encode(msg);
         }
 
         static void Relay(PeerId from, byte[] data)

@@ -80,6 +80,7 @@ namespace RalveVan.Coop
         public string version;   // plugin version
         public string build;     // game-build fingerprint
         public string coopBuild; // co-op build stamp
+        public ulong origin;     // set by the host on a relay: the sender's id
         // Hello
         public string name;
         public int slot;

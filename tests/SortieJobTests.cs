@@ -234,6 +234,13 @@ namespace RalveVan.Coop.Tests
             var a = Harness.AsClient();
             var s = Harness.Sortie();
             Harness.Until(() => a.Of(MessageKind.ShipState).Any(), "the client's ship state");
+            // What the host relays names its sender (2): only that player's ship goes, not the host's.
+            a.Send(new NetMessage { kind = "ShipState", x = 3f, tick = 1 });
+            a.Send(new NetMessage { kind = "ShipState", x = -3f, tick = 1, origin = 2 });
+            Harness.Until(() => Views().Count() == 2, "the host's and the third player's ships");
+            a.Send(new NetMessage { kind = "PlayerDead", origin = 2 });
+            Harness.Until(() => Views().Count() == 1, "the third player's ship removed");
+            Assert.Equal(0UL, Views().Single().Peer);
             s.Ship.Die();
             Harness.Until(() => a.Of(MessageKind.PlayerDead).Any(), "the death at the host");
             int states = a.Of(MessageKind.ShipState).Count();
@@ -248,6 +255,9 @@ namespace RalveVan.Coop.Tests
             peers[0].Send(new NetMessage { kind = "PlayerDead" });
             Harness.Until(() => view == null && peers[1].Of(MessageKind.PlayerDead).Any(), "the ship removed and the death relayed");
             Assert.Empty(peers[0].Of(MessageKind.PlayerDead));
+            // Each relay carries the host's id for its sender, the first guest (1).
+            Assert.Equal(1UL, peers[1].Of(MessageKind.PlayerDead).Single().origin);
+            Assert.Contains(peers[1].Of(MessageKind.ShipState), m => m.origin == 1 && m.x == 3f);
         }
 
         /// <summary>Job 20: the host's "cleared" clears a client's field and runs its win; the host sends it once.</summary>
@@ -365,6 +375,7 @@ namespace RalveVan.Coop.Tests
         static int Tiles(Harness.Peer p, int q, int r) => p.Of(MessageKind.TileDestroyed).Count(m => m.dq == q && m.dr == r);
         static int Count(string pattern) => Regex.Matches(Harness.Log, pattern).Count;
         static GameObject Obj(string name) => EngineLoop.Objects.FirstOrDefault(o => o.name == name);
+        static IEnumerable<RemoteShipView> Views() => EngineLoop.Objects.Select(o => o.GetComponent<RemoteShipView>()).Where(v => v != null);
 
         static int? HpAt(NetMessage snap, int q, int r)
         {
