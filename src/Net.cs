@@ -198,6 +198,12 @@ public static class SteamLobby
 
     static void OnLobbyEnter(LobbyEnter_t r)
     {
+        // A full, closed or vanished lobby is not entered: Current stays as it was.
+        if (r.m_EChatRoomEnterResponse != (uint)EChatRoomEnterResponse.k_EChatRoomEnterResponseSuccess)
+        {
+            CoopPlugin.Log.LogError($"[steam] lobby enter failed: {(EChatRoomEnterResponse)r.m_EChatRoomEnterResponse}");
+            return;
+        }
         var lobby = new CSteamID(r.m_ulSteamIDLobby);
         // Guests publish the connect string too, so their friends can join through them as well as
         // through the host.

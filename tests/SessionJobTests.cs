@@ -175,6 +175,14 @@ namespace RalveVan.Coop.Tests
             Harness.Start("[Network]\nSteamLobbyId = " + lobby + "\n", new SteamStubUser(dir, BobId, "Bob"));
             var ann = new Harness.SteamPeer(dir, AnnId, "Ann"); // the lobby's owner, now polled each frame
             ann.User.AcceptP2PSessionWithUser(Bob);
+            // A lobby closed to joins is not entered: no session, no connect string.
+            ann.User.SetLobbyJoinable(new CSteamID(lobby), false);
+            Harness.Press(Key.F9);
+            Harness.Until(() => Harness.Log.Contains("[steam] lobby enter failed: k_EChatRoomEnterResponseNotAllowed"), "the refused enter");
+            Harness.Frames(5);
+            Assert.Equal(SessionMode.Off, CoopSession.Mode);
+            Assert.Equal("", ann.User.GetRichPresence(Bob, "connect"));
+            ann.User.SetLobbyJoinable(new CSteamID(lobby), true);
             Harness.Press(Key.F9);
             Harness.Until(() => CoopSession.Mode == SessionMode.Client, "B entering the lobby");
             Assert.Equal(lobby, CoopSession.ActiveLobbyId);
