@@ -211,7 +211,7 @@ namespace RalveVan.Coop
                 oy = from.y,
                 oz = from.z,
                 tx = to.x,
-                ty = from.y,
+                ty = to.y,
                 tz = to.z,
                 cr = color.r,
                 cg = color.g,

@@ -98,6 +98,7 @@ namespace RalveVan.Coop.Tests
         {
             var b = Harness.HostWith(1)[0];
             var w = Harness.Sortie().Ship.GetComponent<WeaponSystem>();
+            w.transform.rotation = Quaternion.Euler(-30f, 0f, 0f); // nose up: beams end above their mount
             w.FireBolt(); w.FireProbe(); w.FireBeam(); w.FireStream(); w.FireBlast(); w.FireOrbs(); w.FireWave(); w.FireArc();
             var expected = new[] { "arcs:", "beam:BeamLaser", "beam:dynamo", "bolt:bolt", "bolt:dynamo", "bolt:probe", "vfx:dynamo", "wave:Resonator" };
             IEnumerable<string> Kinds() => b.Of(MessageKind.FxShot).Select(m => m.fx + ":" + m.weapon);
@@ -105,6 +106,7 @@ namespace RalveVan.Coop.Tests
             Run(10);
             Assert.Equal(expected, Kinds().Distinct().OrderBy(k => k, System.StringComparer.Ordinal));
             Assert.Equal(3, Kinds().Count(k => k == "beam:BeamLaser")); // the split mod's side beams too
+            Assert.All(b.Of(MessageKind.FxShot).Where(m => m.weapon == "BeamLaser"), m => Assert.Equal(w.transform.forward.y * 18f, m.ty - m.oy, 3)); // the game's beams reach 18 ahead
             Assert.Equal(3, b.Of(MessageKind.FxShot).Count(m => m.fxName == "WeaponFX/ProtonMissileBlue")); // three orbs
             var packets = b.Got.Where(g => g.msg.kind == "FxShot").Select(g => g.data).ToList();
 
