@@ -772,7 +772,7 @@ namespace RalveVan.Coop
             PaintChips();
             // The detail follows the last focused contract, or the session's pick when nothing has
             // been focused.
-            if (!crew) UpdateContractDetail(_detailContractId ?? CoopSession.SelectedContractId);
+            if (!crew) UpdateContractDetail(_detailContractId);
             UpdateLaunch();
 
             var entry = StopEntry();
@@ -861,7 +861,7 @@ namespace RalveVan.Coop
 
             // A client does not get the start stop.
             if (_stop == StopStart && !CoopSession.IsHost) ShowStop(StopContract, focus: false);
-            else if (_stop != StopSession) UpdateContractDetail(_detailContractId ?? CoopSession.SelectedContractId);
+            else if (_stop != StopSession) UpdateContractDetail(_detailContractId);
             UpdateLaunch();
             // The default marker is reset after the lists may have been rebuilt, so it sits on a
             // live element.
