@@ -61,6 +61,10 @@ internal static class RemoteShipBuilder {
                 // part objects built under root stay.
                 UnityEngine.Object.DestroyImmediate(controller);
                 UnityEngine.Object.DestroyImmediate(weapons);
+            } catch {
+                // A half-built ship, its controller still on, does not stay in the scene.
+                if (root != null) UnityEngine.Object.DestroyImmediate(root);
+                throw;
             } finally {
                 // Restores the local ship even when Init throws, so the player's own loadout is
                 // never left replaced.
