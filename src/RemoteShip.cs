@@ -190,6 +190,7 @@ public sealed class RemoteShipView : MonoBehaviour {
             RemoteShipView marker = primitive.AddComponent<RemoteShipView>();
             marker.Peer = peer;
             marker._peerName = name;
+            marker._targetPos = primitive.transform.position;
             marker._lastPacket = Time.time;
             return marker;
         }
