@@ -84,7 +84,7 @@ internal static class MainMenuBuildUiPatch
         {
             Notch = 20f,
             Stroke = 3f,
-            StrokeColor = MetaUi.Hex(0xF4A438),
+            StrokeColor = MetaUi.Orange,
             FillColor = MetaUi.Hex(0x38234A),
             TintColor = Color.clear
         };
@@ -129,7 +129,7 @@ internal static class MainMenuBuildUiPatch
 
     static void WireHover(MainMenuController menu, Button button)
     {
-        var select = AccessTools.Method(typeof(MainMenuController), "SelectItem", null, null);
+        var select = AccessTools.Method(typeof(MainMenuController), "SelectItem");
         if (select == null) return;
 
         void Hover()

@@ -103,7 +103,7 @@ public static class SteamLobby
         CoopPlugin.Log.LogInfo("[steam] creating lobby…");
         // Four members in total: the host plus three guests. The result arrives later in
         // OnLobbyCreated, and CoopSession is told from OnLobbyEnter, not from here.
-        SteamMatchmaking.CreateLobby(ELobbyType.k_ELobbyTypeFriendsOnly, 4);
+        SteamMatchmaking.CreateLobby(ELobbyType.k_ELobbyTypeFriendsOnly, SteamTransport.MaxPlayers);
     }
 
     /// <summary>
@@ -138,17 +138,17 @@ public static class SteamLobby
     {
         try
         {
-            var args = System.Environment.GetCommandLineArgs();
+            var args = Environment.GetCommandLineArgs();
             // args[0] is the executable path. The bound keeps args[i + 1] in range. A non-numeric
             // or zero value after the flag keeps the scan going, and the first valid id wins.
             for (int i = 0; i < args.Length - 1; i++)
             {
                 var a = args[i];
                 if (a != "+connect_lobby" && a != "-connect_lobby" && a != "--connect_lobby") continue;
-                if (ulong.TryParse(args[i + 1], out var lob) && lob != 0)
+                if (ulong.TryParse(args[i + 1], out var lobbyId) && lobbyId != 0)
                 {
-                    CoopPlugin.Log.LogInfo($"[steam] +connect_lobby {lob}");
-                    JoinLobby(lob);
+                    CoopPlugin.Log.LogInfo($"[steam] +connect_lobby {lobbyId}");
+                    JoinLobby(lobbyId);
                     return;
                 }
             }
@@ -189,7 +189,7 @@ public static class SteamLobby
         }
         // Current must be set before ConnectString, or rich presence would publish the old value.
         Current = new CSteamID(r.m_ulSteamIDLobby);
-        SteamMatchmaking.SetLobbyData(Current, "mod", "0.1.0");
+        SteamMatchmaking.SetLobbyData(Current, "mod", CoopPlugin.PluginVersion);
         SteamMatchmaking.SetLobbyData(Current, "gameBuild", ApplicationVersion());
         SteamMatchmaking.SetLobbyJoinable(Current, true);
         SteamFriends.SetRichPresence("connect", ConnectString());
@@ -365,7 +365,7 @@ public sealed class TcpTransport : NetTransport
                 client.NoDelay = true;
                 var conn = new Conn
                 {
-                    Id = (ulong)System.Threading.Interlocked.Increment(ref _nextIdInt),
+                    Id = (ulong)Interlocked.Increment(ref _nextIdInt),
                     Client = client,
                     Stream = client.GetStream(),
                 };

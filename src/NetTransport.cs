@@ -475,7 +475,7 @@ namespace RalveVan.Coop
             SteamNetworking.AllowP2PPacketRelay(true);
             RefreshMembers(initial: true);
             CoopPlugin.Log.LogInfo($"[steam] transport ready — lobby {lobby.m_SteamID}, host={_isHost}, " +
-                $"local={SteamUser.GetSteamID().m_SteamID}, members=[{string.Join(",", System.Linq.Enumerable.Select(_members, m => m.ToString()))}]");
+                $"local={SteamUser.GetSteamID().m_SteamID}, members=[{string.Join(",", _members.Select(m => m.ToString()))}]");
         }
 
         // Diffs the lobby's member list against the known set; joins and leaves
@@ -519,11 +519,11 @@ namespace RalveVan.Coop
             // receive buffer.
             if (data == null || data.Length == 0 || data.Length > MaxPacket) return;
             // Every Delivery value other than Unreliable is sent reliably.
-            var good = delivery != Delivery.Unreliable
+            var sendType = delivery != Delivery.Unreliable
                 ? EP2PSend.k_EP2PSendReliable
                 : EP2PSend.k_EP2PSendUnreliable;   // pose stream: freshness > completeness
             // A failed send is logged only with verbose logging on, and nothing is retried.
-            if (!SteamNetworking.SendP2PPacket(new CSteamID(to.Value), data, (uint)data.Length, good, Channel))
+            if (!SteamNetworking.SendP2PPacket(new CSteamID(to.Value), data, (uint)data.Length, sendType, Channel))
             {
                 if (CoopPlugin.Cfg.Verbose.Value) CoopPlugin.Log.LogDebug($"[steam] send to {to} failed");
             }
@@ -538,7 +538,7 @@ namespace RalveVan.Coop
             RefreshMembers();
 
             // Drain all pending inbound packets.
-            while (SteamNetworking.ReadP2PPacket(_buf, (uint)_buf.Length, out uint size, out CSteamID remote, 0))
+            while (SteamNetworking.ReadP2PPacket(_buf, (uint)_buf.Length, out uint size, out CSteamID remote, Channel))
             {
                 // Zero-length reads and sizes beyond the 64 KiB buffer are skipped.
                 if (size == 0 || size > (uint)_buf.Length) continue;
