@@ -70,7 +70,7 @@ internal static class MainMenuBuildUiPatch
 
         // The subtitle's right padding grows with its length, offsetting the
         // trailing letter spacing so the text stays centred.
-        const string sub = "STEAM CO-OP · MP BUILD 20";
+        const string sub = "STEAM CO-OP · " + CoopPlugin.BuildLabel;
         var title = new Label("MULTIPLAYER") { pickingMode = PickingMode.Ignore };
         title.AddToClassList("menu-item__title");
         var subLabel = new Label(sub) { pickingMode = PickingMode.Ignore };

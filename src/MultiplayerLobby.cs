@@ -56,7 +56,7 @@ namespace RalveVan.Coop
         /// Until this time, the poll and refresh leave the status line alone, so a ShowStatus
         /// message stays visible.
         /// </summary>
-        static float _hintUntil;
+        static float _statusUntil;
         static VisualElement _padDefault, _padFocus;
         static float _scale = 1f;
 
@@ -91,12 +91,12 @@ namespace RalveVan.Coop
 
             // The panel root's height is preferred over the host's, because the host may be only
             // part of the screen.
-            var pw = host.panel != null ? host.panel.visualTree.layout.height : host.layout.height;
+            var height = host.panel != null ? host.panel.visualTree.layout.height : host.layout.height;
             // The panel is laid out in units of a 1080-pixel-high screen and scaled to the real
             // height. A 1440-high panel gives a scale of 1.333, so the 1720 by 1000 panel becomes
             // about 2293 by 1333. A height that is NaN or under 10 means layout has not run yet,
             // so the scale stays at 1.
-            _scale = float.IsNaN(pw) || pw < 10f ? 1f : pw / 1080f;
+            _scale = float.IsNaN(height) || height < 10f ? 1f : height / 1080f;
 
             _modal = new VisualElement { name = "coop-lobby" };
             _modal.style.position = Position.Absolute;
@@ -162,9 +162,9 @@ namespace RalveVan.Coop
         {
             if (_modal == null || _panel == null) return;
             var steam = SteamReady();
-            // An active ShowStatus message wins over the regular status text until _hintUntil
+            // An active ShowStatus message wins over the regular status text until _statusUntil
             // passes.
-            if (_status != null && Time.unscaledTime >= _hintUntil)
+            if (_status != null && Time.unscaledTime >= _statusUntil)
             {
                 StatusText(steam, out var s, out var c);
                 _status.text = s;
@@ -205,7 +205,7 @@ namespace RalveVan.Coop
             _contractRows.Clear(); _friendRows.Clear(); _thumbs.Clear();
             _friendsCache = new List<(CSteamID, string, string, int)>();
             _detailContractId = null;
-            _hintUntil = 0f;
+            _statusUntil = 0f;
         }
 
         static void OnContractChanged(string id) { Refresh(); }
@@ -222,7 +222,7 @@ namespace RalveVan.Coop
             header.Add(MetaUi.Text("MULTIPLAYER", MetaUi.Face.UI, 44f, MetaUi.OrangeTxt, 1f));
             var gap = new VisualElement { style = { flexGrow = 1 } };
             header.Add(gap);
-            var meta = MetaUi.Text("MP BUILD 20",
+            var meta = MetaUi.Text(CoopPlugin.BuildLabel,
                 MetaUi.Face.UI, 16f, MenuStyles.Dim, 1.5f);
             meta.style.unityTextAlign = TextAnchor.MiddleRight;
             header.Add(meta);
@@ -842,7 +842,7 @@ namespace RalveVan.Coop
             // no-op.
             if (_modal == null || _panel == null) return;
             var steam = SteamReady();
-            if (_status != null && Time.unscaledTime >= _hintUntil)
+            if (_status != null && Time.unscaledTime >= _statusUntil)
             {
                 StatusText(steam, out var s, out var c);
                 _status.text = s;
@@ -884,7 +884,7 @@ namespace RalveVan.Coop
         {
             var them = CoopSession.IsHost
                 ? "a client is on a different build."
-                : $"host {CoopSession.HostBuild ?? "?"}, you 20.";
+                : $"host {CoopSession.HostBuild ?? "?"}, you {CoopPlugin.BuildTag}.";
             return $"BUILD MISMATCH — {them} Both players must install the same build.";
         }
 
@@ -977,9 +977,9 @@ namespace RalveVan.Coop
 
             // A rebuild destroys the elements, so the friend the cursor was on
             // is re-keyed by Steam id and re-found afterwards.
-            var focusedRow = 0UL;
+            var focusedId = 0UL;
             if (_padFocus != null && _friendsHost.Contains(_padFocus))
-                foreach (var kv in _friendRows) if (kv.Value == _padFocus) { focusedRow = kv.Key; break; }
+                foreach (var kv in _friendRows) if (kv.Value == _padFocus) { focusedId = kv.Key; break; }
             _friendsHost.Clear();
             _friendRows.Clear();
 
@@ -1020,7 +1020,7 @@ namespace RalveVan.Coop
             PaintChips();
             // The cursor goes back onto the same friend only if that friend is still listed.
             // Otherwise focus is left to the pad system.
-            if (focusedRow != 0 && _friendRows.TryGetValue(focusedRow, out var stays)) FocusLater(stays);
+            if (focusedId != 0 && _friendRows.TryGetValue(focusedId, out var stays)) FocusLater(stays);
         }
 
         static void EnsureContracts()
@@ -1037,7 +1037,7 @@ namespace RalveVan.Coop
             // The signature is the ordered ids only, so a renamed contract keeps its card. With no
             // cards, every call rebuilds.
             if (sig == _contractsSignature && _contractRows.Count > 0) return;
-            var focused = default(string);
+            string focused = null;
             if (_padFocus != null && _contractsHost.Contains(_padFocus))
                 foreach (var kv in _contractRows)
                     if (kv.Value.row == _padFocus) { focused = kv.Key; break; }
@@ -1080,15 +1080,15 @@ namespace RalveVan.Coop
             var thumb = StructureSilhouette.ThumbLazy(structure, PF(62f));
             if (thumb != null) { thumb.style.marginRight = P(12f); card.Add(thumb); }
 
-            var text = new VisualElement { style = { flexGrow = 1, minWidth = 0 } };
+            var info = new VisualElement { style = { flexGrow = 1, minWidth = 0 } };
             var name = MetaUi.Text(structure.DisplayName.ToUpperInvariant(), MetaUi.Face.UI, 17f,
                 MenuStyles.Light);
             Elide(name);
-            text.Add(name);
+            info.Add(name);
             var countText = $"{structure.cellCount} CELLS";
             var cells = MetaUi.Text(countText, MetaUi.Face.Mono, 12f, MenuStyles.Dim2, 1f);
-            text.Add(cells);
-            card.Add(text);
+            info.Add(cells);
+            card.Add(info);
 
             _contractRows[id] = new ContractCard
             {
@@ -1173,7 +1173,7 @@ namespace RalveVan.Coop
                 ShowStatus(accepted ? "INVITE SENT." : "INVITE FAILED — TRY INVITE OTHERS.",
                     accepted ? MetaUi.TealLt : MenuStyles.Crimson, 3f);
                 // A full refresh runs after the invite, and any status just set survives it
-                // through _hintUntil.
+                // through _statusUntil.
                 Refresh();
             }
             catch (Exception e)
@@ -1416,7 +1416,7 @@ namespace RalveVan.Coop
             if (_status == null) return;
             _status.text = text; _status.style.color = color;
             // Until this time passes, the poll and Refresh keep their status text off the label.
-            _hintUntil = Time.unscaledTime + seconds;
+            _statusUntil = Time.unscaledTime + seconds;
         }
 
         static void SetRowEnabled(VisualElement row, bool on)
