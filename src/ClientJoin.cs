@@ -1,15 +1,8 @@
 using System;
 using System.Collections;
 using System.Reflection;
-using BepInEx;
-using BepInEx.Bootstrap;
 using UnityEngine;
-using UnityEngine.InputSystem;
-using UnityEngine.InputSystem.Controls;
-using UnityEngine.InputSystem.LowLevel;
 using UnityEngine.SceneManagement;
-using UnityEngine.UIElements;
-using Steamworks;
 using HarmonyLib;
 using Newtonsoft.Json.Linq;
 
@@ -157,16 +150,16 @@ namespace RalveVan.Coop
         // win locally.
         public static void HandleCleared()
         {
-            MiningSortie ms = CoopSession.Sortie;
-            if (ms == null) return;
+            MiningSortie sortie = CoopSession.Sortie;
+            if (sortie == null) return;
 
             // A failed field clear is ignored so the win is still mirrored.
-            try { ms.Field?.DevClearAll(); } catch { }
+            try { sortie.Field?.DevClearAll(); } catch { }
 
             try
             {
                 AccessTools.Method(typeof(MiningSortie), "StructureCleared")
-                    ?.Invoke(ms, null);
+                    ?.Invoke(sortie, null);
                 CoopPlugin.Log.LogInfo("[join] host cleared the structure - mirroring win");
             }
             catch (Exception e)
@@ -183,12 +176,12 @@ namespace RalveVan.Coop
             // no sortie.
             if (!CoopSession.MarkRemoteReturn()) return;
 
-            MiningSortie ms = CoopSession.Sortie;
-            if (ms == null) return;
+            MiningSortie sortie = CoopSession.Sortie;
+            if (sortie == null) return;
 
             try
             {
-                ms.BeginReturnHome(1f, 0f);
+                sortie.BeginReturnHome(1f, 0f);
                 CoopPlugin.Log.LogInfo("[join] host returned - mirroring return home");
             }
             catch (Exception e)
@@ -210,23 +203,23 @@ namespace RalveVan.Coop
                 GameRoot gr = UnityEngine.Object.FindAnyObjectByType<GameRoot>();
                 if (gr != null)
                 {
-                    MethodInfo tl = AccessTools.Method(typeof(GameRoot), "TryLaunch");
-                    if (tl != null)
+                    MethodInfo tryLaunch = AccessTools.Method(typeof(GameRoot), "TryLaunch");
+                    if (tryLaunch != null)
                     {
-                        object st = Refs.GameRootState?.GetValue(gr);
-                        string stName = st != null ? st.ToString() : "?";
+                        object state = Refs.GameRootState?.GetValue(gr);
+                        string stateName = state != null ? state.ToString() : "?";
                         // A null state reads as "?" and is refused like any other state outside
                         // the three.
-                        if (stName != "Planet" && stName != "Build" && stName != "Process")
+                        if (stateName != "Planet" && stateName != "Build" && stateName != "Process")
                         {
                             CoopPlugin.Log.LogInfo(
                                 "[join] ignoring launch request while in state '" +
-                                stName + "' (prevents mid-sortie relaunch)");
+                                stateName + "' (prevents mid-sortie relaunch)");
                             yield break;
                         }
                         try
                         {
-                            tl.Invoke(gr, null);
+                            tryLaunch.Invoke(gr, null);
                             CoopPlugin.Log.LogInfo("[join] host launched - mirrored TryLaunch on client");
                         }
                         catch (Exception e)

@@ -31,7 +31,7 @@ namespace RalveVan.Coop
     /// </summary>
     public static class CoopSession
     {
-        const string CoopBuild = "20";
+        const string CoopBuild = CoopPlugin.BuildTag;
 
         public static SessionMode Mode { get; private set; } = SessionMode.Off;
         public static NetTransport Transport { get; private set; }
@@ -92,7 +92,7 @@ namespace RalveVan.Coop
         }
 
         static CoopConfig _cfg;
-        static float _sendT;
+        static float _lastShipStateSent;
         static uint _tick;
         static float _lastHelloSent;
         static bool _rosterReceived;
@@ -209,9 +209,9 @@ namespace RalveVan.Coop
         }
 
         /// <summary>World positions of all currently-known remote player ships.</summary>
-        public static System.Collections.Generic.List<Vector3> RemotePositions()
+        public static List<Vector3> RemotePositions()
         {
-            var list = new System.Collections.Generic.List<Vector3>(_views.Count);
+            var list = new List<Vector3>(_views.Count);
             foreach (var v in _views.Values)
             {
                 if (v != null) list.Add(v.transform.position);
@@ -536,8 +536,8 @@ namespace RalveVan.Coop
             if (ship == null || !ship.gameObject.activeInHierarchy) return;
 
             float hz = Mathf.Clamp(_cfg.SyncHz.Value, 5, 60);
-            if (Time.unscaledTime - _sendT < 1f / hz) return;
-            _sendT = Time.unscaledTime;
+            if (Time.unscaledTime - _lastShipStateSent < 1f / hz) return;
+            _lastShipStateSent = Time.unscaledTime;
 
             var p = ship.transform.position;
             var msg = new NetMessage
@@ -549,10 +549,7 @@ namespace RalveVan.Coop
             };
             var data = Protocol.Encode(msg);
 
-            if (Mode == SessionMode.Client)
-                Transport.Broadcast(data, Delivery.Unreliable);
-            else
-                Transport.Broadcast(data, Delivery.Unreliable);
+            Transport.Broadcast(data, Delivery.Unreliable);
         }
 
         // ── Inbound dispatch ─────────────────────────────────────────────────
@@ -586,8 +583,7 @@ namespace RalveVan.Coop
 
         static void OnPayload(PeerId from, byte[] data)
         {
-            NetMessage msg;
-            if (!Protocol.TryDecode(data, out msg))
+            if (!Protocol.TryDecode(data, out NetMessage msg))
             {
                 CoopPlugin.Log.LogWarning($"[coop] undecodable packet from {from} ({data.Length} bytes)");
                 return;
@@ -839,7 +835,7 @@ namespace RalveVan.Coop
             var msg = new NetMessage
             {
                 kind = MessageKind.Hello.ToString(),
-                version = "0.1.0",
+                version = CoopPlugin.PluginVersion,
                 build = ApplicationVersion(),
                 coopBuild = CoopBuild,
                 name = LocalName(),
@@ -905,16 +901,11 @@ namespace RalveVan.Coop
                 TileSync.Hook(sortie.Field);
                 HookShipDeath(sortie);
             }
-            if (IsHost && Transit() != null)
+            if (IsHost && Transport != null)
             {
                 var msg = new NetMessage { kind = MessageKind.Phase.ToString(), phase = "sortie", count = SpawnPlayerCount };
                 Transport.Broadcast(Protocol.Encode(msg), Delivery.Reliable);
             }
-        }
-
-        static NetTransport Transit()
-        {
-            return Transport;
         }
 
         static void HookShipDeath(MiningSortie sortie)

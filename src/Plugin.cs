@@ -73,7 +73,7 @@ namespace RalveVan.Coop
         internal static BepInEx.Logging.ManualLogSource Log;
         internal static CoopConfig Cfg;
 
-        private HarmonyLib.Harmony _harmony;
+        private Harmony _harmony;
 
         private void Awake()
         {
@@ -87,12 +87,12 @@ namespace RalveVan.Coop
 
             // The Harmony id is the plugin GUID, so UnpatchAll(Id) in OnDestroy removes only patches
             // made under this id.
-            _harmony = new HarmonyLib.Harmony(PluginGuid);
+            _harmony = new Harmony(PluginGuid);
             var patched = 0;
             var failed = 0;
             foreach (var t in typeof(CoopPlugin).Assembly.GetTypes())
             {
-                if (t.GetCustomAttributes(typeof(HarmonyLib.HarmonyPatch), true).Length == 0) continue;
+                if (t.GetCustomAttributes(typeof(HarmonyPatch), true).Length == 0) continue;
                 // Each patch class gets its own try so one failing hook is logged and the rest are
                 // still applied; the counts are classes, not methods.
                 try { _harmony.CreateClassProcessor(t).Patch(); patched++; }
@@ -108,7 +108,7 @@ namespace RalveVan.Coop
             var sep = Cfg.SpawnSeparationDeg.Value;
             for (var n = 1; n <= 4; n++)
             {
-                var angles = new System.Collections.Generic.List<string>();
+                var angles = new List<string>();
                 for (var i = 0; i < n; i++)
                     angles.Add(SlotMath.AngleDeg(i, n, sep).ToString("0.##") + "°");
                 Log.LogInfo("[spawnfan] " + n + " player(s) → [" + string.Join(", ", angles) + "]");
