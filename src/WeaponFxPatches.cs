@@ -103,13 +103,13 @@ namespace RalveVan.Coop
                     float life = (float)_life.GetValue(o);
                     bool surge = _surge != null && (bool)_surge.GetValue(o);
                     // -1 when the orb type has no partUid.
-                    int u = _partUid != null ? (int)_partUid.GetValue(o) : -1;
+                    int partUid = _partUid != null ? (int)_partUid.GetValue(o) : -1;
                     // Range = speed × life, e.g. 20 × 1.5 = 30; a surge orb scales 0.9 × 1.9 =
                     // 1.71.
                     WeaponFxSync.BroadcastOrb(p, d, spd, spd * life,
                         "WeaponFX/ProtonMissileBlue", 0.9f * (surge ? 1.9f : 1f),
                         new Color(0.35f, 0.75f, 1f), "dynamo",
-                        WeaponFxSync.ModsForUid(u));
+                        WeaponFxSync.ModsForUid(partUid));
                 }
             }
             catch { /* observer */ }

@@ -699,7 +699,7 @@ namespace RalveVan.Coop
             lr.sharedMaterial = SharedLineMaterial();
             lr.useWorldSpace = true;
             lr.positionCount = 2;
-            lr.startWidth = ArcFlushInterval;
+            lr.startWidth = 0.05f;
             lr.endWidth = 0.02f;
             lr.numCapVertices = 0;
             lr.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
@@ -775,7 +775,7 @@ namespace RalveVan.Coop
             Material mat;
             string poolKey;
             var go = RentBeam(prefab, out lr, out mat, out poolKey);
-            float w = width > 0f ? width : ArcFlushInterval;
+            float w = width > 0f ? width : 0.05f;
             go.transform.position = from;
             lr.useWorldSpace = true;
             lr.positionCount = 2;
@@ -876,22 +876,22 @@ namespace RalveVan.Coop
                 }
             }
             var prefabGo = LoadPrefab(prefab);
-            GameObject go2;
+            GameObject beam;
             if (prefabGo != null)
             {
-                go2 = Object.Instantiate(prefabGo);
-                go2.name = "CoopRemoteBeam";
+                beam = Object.Instantiate(prefabGo);
+                beam.name = "CoopRemoteBeam";
                 try
                 {
-                    VfxSpawner.StripForeignAudio(go2);
+                    VfxSpawner.StripForeignAudio(beam);
                 }
                 catch
                 {
                 }
-                lr = go2.GetComponent<LineRenderer>();
+                lr = beam.GetComponent<LineRenderer>();
                 if (lr == null)
                 {
-                    lr = go2.AddComponent<LineRenderer>();
+                    lr = beam.AddComponent<LineRenderer>();
                 }
                 // Renderer.material gives this instance its own material copy, so tinting one
                 // pooled beam does not recolour the others using the prefab.
@@ -899,18 +899,18 @@ namespace RalveVan.Coop
             }
             else
             {
-                go2 = new GameObject("CoopRemoteBeam");
-                lr = go2.AddComponent<LineRenderer>();
+                beam = new GameObject("CoopRemoteBeam");
+                lr = beam.AddComponent<LineRenderer>();
                 // Without a prefab, each new beam gets its own material rather than the shared
                 // line material, because PlayBeam recolours it per shot.
                 mat = LineMaterial(Color.white);
                 lr.sharedMaterial = mat;
             }
             // The tag keeps the material and pool key with the object so RentBeam can reuse both.
-            var tag = go2.AddComponent<RemoteBeam>();
+            var tag = beam.AddComponent<RemoteBeam>();
             tag.Mat = mat;
             tag.Key = key;
-            return go2;
+            return beam;
         }
 
         /// <summary>Return a finished beam to its pool (called from RemoteBeamFade).</summary>
@@ -986,7 +986,7 @@ namespace RalveVan.Coop
             lr.sharedMaterial = SharedLineMaterial();
             lr.useWorldSpace = true;
             lr.positionCount = 2;
-            lr.startWidth = ArcFlushInterval;
+            lr.startWidth = 0.05f;
             lr.endWidth = 0.015f;
             lr.numCapVertices = 0;
             lr.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
@@ -1040,7 +1040,7 @@ namespace RalveVan.Coop
                 // The fallback line width follows the hit radius. hitDist 1 gives start 0.4 and
                 // end 0.15.
                 lr.startWidth = Mathf.Max(0.1f, hitDist * 0.4f);
-                lr.endWidth = Mathf.Max(ArcFlushInterval, hitDist * 0.15f);
+                lr.endWidth = Mathf.Max(0.05f, hitDist * 0.15f);
                 lr.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
                 lr.receiveShadows = false;
                 lr.startColor = new Color(1f, 0.35f, 0.25f, 1f);
@@ -1204,8 +1204,7 @@ namespace RalveVan.Coop
             {
                 if (i >= 0 && i < ws.mountKinds.Count)
                 {
-                    PartKind kind = ws.mountKinds[i];
-                    return kind.ToString();
+                    return ws.mountKinds[i].ToString();
                 }
             }
             catch
