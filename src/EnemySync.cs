@@ -331,8 +331,7 @@ namespace RalveVan.Coop
             try
             {
                 if (_dormantF == null || _dormantCellF == null) return;
-                object raw = _dormantF.GetValue(mgr);
-                IList list = raw as IList;
+                IList list = _dormantF.GetValue(mgr) as IList;
                 if (list == null || list.Count == 0) return;
                 // Walks backwards so RemoveAt does not skip the next entry; every dormant on the
                 // cell is removed.

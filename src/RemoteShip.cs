@@ -156,7 +156,7 @@ public sealed class RemoteShipView : MonoBehaviour {
         try {
             // worldPositionStays keeps the clone at the local ship's world pose under the same
             // parent.
-            fallback = UnityEngine.Object.Instantiate<GameObject>(ship.gameObject, ship.transform.parent, true);
+            fallback = UnityEngine.Object.Instantiate(ship.gameObject, ship.transform.parent, true);
             fallback.name = "CoopRemote_" + peer;
             // Every copied script goes, so nothing on the clone can fly, fire or react to input.
             foreach (var mb in fallback.GetComponentsInChildren<MonoBehaviour>(true)) {

@@ -13,8 +13,8 @@ public static class SlotMath {
 
     public static Vector3 RotateAroundY(Vector3 point, Vector3 center, float angleDeg) {
         Vector3 o = point - center;
-        float deg = angleDeg * Mathf.Deg2Rad;
-        float s = Mathf.Sin(deg), c = Mathf.Cos(deg);
+        float rad = angleDeg * Mathf.Deg2Rad;
+        float s = Mathf.Sin(rad), c = Mathf.Cos(rad);
         // Turns about the vertical axis through center and leaves y alone. For example, o =
         // (1,0,0) at 90° gives center + (0,0,-1).
         return center + new Vector3(o.x * c + o.z * s, o.y, -o.x * s + o.z * c);

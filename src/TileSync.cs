@@ -66,27 +66,27 @@ namespace RalveVan.Coop
         private static void ReplayPending(TileField field)
         {
             if (Pending.Count == 0) return;
-            int Drained = 0;
-            foreach (long Key in Pending)
+            int drained = 0;
+            foreach (long key in Pending)
             {
-                int Q = (int)(Key >> 32), R = (int)(Key & 0xffffffff);
-                int Idx = field.IndexOfAxial(Q, R);
+                int q = (int)(key >> 32), r = (int)(key & 0xffffffff);
+                int idx = field.IndexOfAxial(q, r);
                 // Coordinates that are not on this field, or tiles already dead, are skipped. They
                 // are still dropped by the Clear below.
-                if (Idx < 0 || !field.IsAlive(Idx)) continue;
+                if (idx < 0 || !field.IsAlive(idx)) continue;
 
-                Strip(field, Idx);
+                Strip(field, idx);
                 try
                 {
-                    var Em = UnityEngine.Object.FindAnyObjectByType<EnemyManager>();
-                    if (Em != null) Em.OnTileDestroyed(field.TileWorld(Idx));
+                    var em = UnityEngine.Object.FindAnyObjectByType<EnemyManager>();
+                    if (em != null) em.OnTileDestroyed(field.TileWorld(idx));
                 }
                 catch { }
-                Drained++;
+                drained++;
             }
             // Cleared after the loop, because changing a HashSet during foreach throws.
             Pending.Clear();
-            CoopPlugin.Log.LogInfo($"[tile] replayed {Drained} remote destruction(s) on sortie start");
+            CoopPlugin.Log.LogInfo($"[tile] replayed {drained} remote destruction(s) on sortie start");
         }
 
         /// <summary>
@@ -115,7 +115,7 @@ namespace RalveVan.Coop
             ReplayPending(field);
         }
 
-        private static void OnLocalDestroyed(TileField field, UnityEngine.Vector3 world)
+        private static void OnLocalDestroyed(TileField field, Vector3 world)
         {
             if (_applyingRemote) return;
             if (CoopSession.Mode == SessionMode.Off) return;
