@@ -9,7 +9,7 @@ using Newtonsoft.Json.Linq;
 namespace RalveVan.Coop
 {
     /// <summary>
-    /// Client side of a co-op run. On JoinRequest, applies the host's save
+    /// Client side of a co-op run. On the host's start, applies the host's save
     /// (so the player + field + seeds are authoritative HOST-side), then
     /// loads the host's mining scene.
     /// </summary>

@@ -94,7 +94,7 @@ namespace RalveVan.Coop
         // SortieState
         public string phase;
         public string contract;
-        // PartLayout
+        // SaveBegin, SaveChunk
         public string scene;
         public string saveId;
         public int chunk, chunks;

@@ -89,7 +89,7 @@ namespace RalveVan.Coop
             }
         }
 
-        /// <summary>NetSession callback - cosmetic shot from another player.</summary>
+        /// <summary>CoopSession callback - cosmetic shot from another player.</summary>
         public static void EnqueueRemote(NetMessage msg)
         {
             if (msg == null)
